@@ -97,7 +97,7 @@ namespace Seer.AccessControl.Lib.Tests
             server.AddInstance(ONGUARD, new StandInInstance("Lnl_IntrusionZone", "PanelID", 1, "ID", 5, "DeviceId", 5, "Name", "Vault"));
 
             Assert.Equal("Back Door", dal.GetReaderName(1, 3));
-            Assert.Equal("Exit Button", dal.GetReaderInputName(1, 2, 2));
+            Assert.Equal("Contact", dal.GetReaderInputName(1, 2, 1));
             Assert.Equal("Aux Input 1", dal.GetReaderInputName(1, 3, 1));
             Assert.Equal("Alarms", dal.GetAlarmPanelName(1, 4));
             Assert.Equal("Glass", dal.GetAlarmInputName(1, 4, 2));
