@@ -44,57 +44,57 @@ namespace Seer.AccessControl.Lib.Tests
             Assert.Equal(LenelPerson.UNKNOWNID, LenelPerson.Unknown().Id);
         }
 
+        // A panel with two readers, inputs on both (one without a name, one with an empty name),
+        // an alarm panel with two inputs and an intrusion zone.
+        private static LenelWmiDAL NewDalWithDevices(out StandInServer server)
+        {
+            LenelWmiDAL dal = NewDal(out server);
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Panel", "ID", 1, "Name", "Main", "PANELTYPE", "LNL-2220"));
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Reader", "PanelID", 1, "ReaderID", 2, "Name", "Front Door"));
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Reader", "PanelID", 1, "ReaderID", 3, "Name", "Back Door"));
+            server.AddInstance(ONGUARD, ReaderInput(1, "PanelID", 1, "ReaderID", 2, "Name", "Contact"));
+            server.AddInstance(ONGUARD, ReaderInput(2, "PanelID", 1, "ReaderID", 2));
+            server.AddInstance(ONGUARD, ReaderInput(3, "PanelID", 1, "ReaderID", 2, "Name", ""));
+            server.AddInstance(ONGUARD, ReaderInput(1, "PanelID", 1, "ReaderID", 3));
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmPanel", "PanelID", 1, "ID", 4, "Name", "Alarms"));
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmInput", "PanelID", 1, "AlarmPanelID", 4, "InputID", 1, "Name", "Motion"));
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmInput", "PanelID", 1, "AlarmPanelID", 4, "InputID", 2, "Name", "Glass"));
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_IntrusionZone", "PanelID", 1, "ID", 5, "DeviceId", 5, "Name", "Vault"));
+            return dal;
+        }
+
+        private static string Show(LenelDevice device)
+        {
+            return string.Format("{0}/{1}/{2} {3}", device.PanelId, device.DeviceId, device.SecondaryDeviceId, device.Name);
+        }
+
         [Fact]
         public void DeviceLists()
         {
             StandInServer server;
-            LenelWmiDAL dal = NewDal(out server);
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Panel", "ID", 1, "Name", "Main"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Reader", "PanelID", 1, "ReaderID", 2, "Name", "Front Door"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Reader", "PanelID", 1L, "ReaderID", 3, "Name", "Long Panel ID"));
-            server.AddInstance(ONGUARD, ReaderInput(1, "PanelID", 1, "ReaderID", 2, "Name", "Contact"));
-            server.AddInstance(ONGUARD, ReaderInput(2, "PanelID", 1, "ReaderID", 2));
-            server.AddInstance(ONGUARD, ReaderInput(3, "PanelID", 1, "ReaderID", 2, "Name", ""));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmPanel", "PanelID", 1, "ID", 4, "Name", "Alarms"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmInput", "PanelID", 1, "AlarmPanelID", 4, "InputID", 1, "Name", "Motion"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmInput", "PanelID", 1, "AlarmPanelID", 4, "InputID", 2, "Name", "Glass"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_IntrusionZone", "PanelID", 1, "ID", 5, "Name", "Vault"));
+            LenelWmiDAL dal = NewDalWithDevices(out server);
+            // An ID of another type than int cannot be read, and becomes -1.
+            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Reader", "PanelID", 1L, "ReaderID", 6, "Name", "Long Panel ID"));
 
-            Assert.Equal(new[] { "1/2 Front Door", "-1/3 Long Panel ID" }, dal.GetReaders().Select(Show));
-            Assert.Equal(new[] { "1/2/1 Contact", "1/2/2 Aux Input 2", "1/2/3 " },
-                dal.GetReaderInputs().Select(d => string.Format("{0}/{1}/{2} {3}", d.PanelId, d.DeviceId, d.SecondaryDeviceId, d.Name)));
-            Assert.Equal(new[] { "1/4 Alarms" }, dal.GetAlarmPanels().Select(Show));
-            Assert.Equal(new[] { 1, 2 }, dal.GetAlarmInputs().Select(d => d.SecondaryDeviceId));
-            Assert.Equal(new[] { "1/5 Vault" }, dal.GetIntrusionZones().Select(Show));
-            Assert.Equal(new[] { "1/0 Main" }, dal.GetPanels().Select(Show));
+            Assert.Equal(new[] { "1/2/0 Front Door", "1/3/0 Back Door", "-1/6/0 Long Panel ID" }, dal.GetReaders().Select(Show));
+            Assert.Equal(new[] { "1/2/1 Contact", "1/2/2 Aux Input 2", "1/2/3 ", "1/3/1 Aux Input 1" }, dal.GetReaderInputs().Select(Show));
+            Assert.Equal(new[] { "1/4/0 Alarms" }, dal.GetAlarmPanels().Select(Show));
+            Assert.Equal(new[] { "1/4/1 Motion", "1/4/2 Glass" }, dal.GetAlarmInputs().Select(Show));
+            Assert.Equal(new[] { "1/5/0 Vault" }, dal.GetIntrusionZones().Select(Show));
+            Assert.Equal(new[] { "1/0/0 Main" }, dal.GetPanels().Select(Show));
             Assert.Equal(3, dal.GetReaderInputDictionary()[Tuple.Create(1, 2)].Count);
-            Assert.Equal(new[] { "Motion", "Glass" }, dal.GetAlarmPanelInputDictionary()[Tuple.Create(1, 4)].Select(d => d.Name));
+            Assert.Equal(2, dal.GetAlarmPanelInputDictionary()[Tuple.Create(1, 4)].Count);
             Assert.Equal("Main", dal.GetPanelDictionary()[1].Name);
 
             server.AddInstance(ONGUARD, new StandInInstance("Lnl_Panel", "ID", 1, "Name", "Main again"));
             Assert.Throws<ArgumentException>(() => dal.GetPanelDictionary());
         }
 
-        private static string Show(LenelDevice device)
-        {
-            return string.Format("{0}/{1} {2}", device.PanelId, device.DeviceId, device.Name);
-        }
-
         [Fact]
         public void NameLookups()
         {
             StandInServer server;
-            LenelWmiDAL dal = NewDal(out server);
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Panel", "ID", 1, "Name", "Main", "PANELTYPE", "LNL-2220"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Reader", "PanelID", 1, "ReaderID", 2, "Name", "Front Door"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_Reader", "PanelID", 1, "ReaderID", 3, "Name", "Back Door"));
-            server.AddInstance(ONGUARD, ReaderInput(1, "PanelID", 1, "ReaderID", 2, "Name", "Contact"));
-            server.AddInstance(ONGUARD, ReaderInput(2, "PanelID", 1, "ReaderID", 2, "Name", "Exit Button"));
-            server.AddInstance(ONGUARD, ReaderInput(1, "PanelID", 1, "ReaderID", 3));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmPanel", "PanelID", 1, "ID", 4, "Name", "Alarms"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmInput", "PanelID", 1, "AlarmPanelID", 4, "InputID", 1, "Name", "Motion"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_AlarmInput", "PanelID", 1, "AlarmPanelID", 4, "InputID", 2, "Name", "Glass"));
-            server.AddInstance(ONGUARD, new StandInInstance("Lnl_IntrusionZone", "PanelID", 1, "ID", 5, "DeviceId", 5, "Name", "Vault"));
+            LenelWmiDAL dal = NewDalWithDevices(out server);
 
             Assert.Equal("Back Door", dal.GetReaderName(1, 3));
             Assert.Equal("Contact", dal.GetReaderInputName(1, 2, 1));
