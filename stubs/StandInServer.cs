@@ -139,7 +139,7 @@ namespace WmiStandIn
             Func<NativeErrorCode, string, Exception> fail)
         {
             StandInServer server;
-            if (!_servers.TryGetValue(host ?? string.Empty, out server))
+            if (!_servers.TryGetValue(host, out server))
             {
                 throw fail(NativeErrorCode.Failed, string.Format("The host {0} is not reachable.", host));
             }

@@ -62,7 +62,7 @@ namespace Seer.AccessControl.Lib.Tests
         }
 
         [Fact]
-        public void CimSubscriptionFillsSecurityEvents()
+        public async Task CimSubscriptionFillsSecurityEvents()
         {
             StandInServer server;
             LenelWmiDAL dal = LenelWmiDALTests.NewDal(out server);
@@ -72,15 +72,16 @@ namespace Seer.AccessControl.Lib.Tests
                 IEnumerator<CimSubscriptionResult> results = dal.CreateCimSessionSubscription(session, cancel.Token);
                 Task<bool> next = Task.Run(() => results.MoveNext());
                 server.RaiseEvent(LenelWmiDALTests.ONGUARD, AccessEvent());
-                Assert.True(next.Wait(Wait) && next.Result);
+                Assert.Same(next, await Task.WhenAny(next, Task.Delay(Wait)));
+                Assert.True(await next);
                 AssertAccessEvent(new LenelSecurityEvent(results.Current.Instance));
                 Assert.Contains("Main Property: <Alarm> - <Property: <Description> - <Granted Alarm>\n>",
                     WmiUtility.FormatEventProperties(results.Current.Instance));
 
                 next = Task.Run(() => results.MoveNext());
                 cancel.Cancel();
-                Assert.True(next.Wait(Wait));
-                Assert.False(next.Result);
+                Assert.Same(next, await Task.WhenAny(next, Task.Delay(Wait)));
+                Assert.False(await next);
             }
         }
 
