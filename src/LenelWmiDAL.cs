@@ -391,10 +391,14 @@ namespace Seer.AccessControl.Lib
 
             // Each call builds a new connection scope and searcher, so every lookup connects again
             // with the stored credentials.
-            foreach (ManagementObject item in WmiUtility.BuildObjectSearcher(_server, _username, _password,
-                WMIPATHONGUARD, query).Get())
+            using (ManagementObjectSearcher searcher = WmiUtility.BuildObjectSearcher(_server, _username, _password,
+                WMIPATHONGUARD, query))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                returnList.Add(item);
+                foreach (ManagementObject item in results)
+                {
+                    returnList.Add(item);
+                }
             }
 
             return returnList;

@@ -163,7 +163,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -176,9 +176,13 @@ namespace System.Management
         {
             return _objects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly ManagementScope _scope;
         private readonly ObjectQuery _query;
@@ -196,6 +200,10 @@ namespace System.Management
         {
             List<StandInInstance> found = _scope.Connect().Query(_scope.NamespacePath, _query.QueryString, ManagementScope.Fail);
             return new ManagementObjectCollection(found.ConvertAll(i => new ManagementObject(i)));
+        }
+
+        public void Dispose()
+        {
         }
     }
 
