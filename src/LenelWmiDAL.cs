@@ -184,13 +184,13 @@ namespace Seer.AccessControl.Lib
         public List<LenelDevice> GetAlarmInputs()
         {
             string query = "SELECT PanelId, AlarmPanelId, InputId, Name FROM Lnl_AlarmInput";
-            return GetManagmentObjectList(query).ConvertAll(alarmPanel =>
+            return GetManagmentObjectList(query).ConvertAll(alarmInput =>
                    new LenelDevice
                    {
-                       PanelId = alarmPanel.SafeGetValue<int>("PanelID", -1),
-                       DeviceId = alarmPanel.SafeGetValue<int>("AlarmPanelId", -1),
-                       SecondaryDeviceId = alarmPanel.SafeGetValue<int>("InputId", -1),
-                       Name = alarmPanel.SafeGetValue<string>("Name", string.Empty)
+                       PanelId = alarmInput.SafeGetValue<int>("PanelID", -1),
+                       DeviceId = alarmInput.SafeGetValue<int>("AlarmPanelId", -1),
+                       SecondaryDeviceId = alarmInput.SafeGetValue<int>("InputId", -1),
+                       Name = alarmInput.SafeGetValue<string>("Name", string.Empty)
                    }
             );
         }
@@ -244,11 +244,11 @@ namespace Seer.AccessControl.Lib
         public List<LenelDevice> GetPanels()
         {
             string query = "SELECT ID, Name FROM Lnl_Panel";
-            return GetManagmentObjectList(query).ConvertAll(intrusionZone =>
+            return GetManagmentObjectList(query).ConvertAll(panel =>
                 new LenelDevice
                 {
-                    PanelId = intrusionZone.SafeGetValue<int>("ID", -1),
-                    Name = intrusionZone.SafeGetValue<string>("Name", string.Empty)
+                    PanelId = panel.SafeGetValue<int>("ID", -1),
+                    Name = panel.SafeGetValue<string>("Name", string.Empty)
                 }
             );
         }
