@@ -260,8 +260,8 @@ namespace Seer.AccessControl.Lib
         public Dictionary<int, LenelDevice> GetPanelDictionary()
         {
             Dictionary<int, LenelDevice> dict = new Dictionary<int, LenelDevice>();
-            List<LenelDevice> ld = GetPanels();
-            foreach (LenelDevice item in ld)
+            List<LenelDevice> panels = GetPanels();
+            foreach (LenelDevice item in panels)
             {
                 // Add throws on a repeated key, so two panels with the same ID, or two that both
                 // fell back to -1, stop the whole build.
@@ -416,14 +416,14 @@ namespace Seer.AccessControl.Lib
 
         private void SplitUsername(string usernameWithDomain, out string username, out string domain)
         {
-            string[] things = usernameWithDomain.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = usernameWithDomain.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
             domain = string.Empty;
             username = usernameWithDomain;
 
-            if (things.Length == 2)
+            if (parts.Length == 2)
             {
-                domain = things[0];
-                username = things[1];
+                domain = parts[0];
+                username = parts[1];
             }
         }
 
