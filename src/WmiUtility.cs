@@ -186,9 +186,7 @@ namespace Seer.AccessControl.Lib
         {
             CimCredential credential = CreateCimCredential(domain, username, password);
             DComSessionOptions options = CreateDComSessionOptions(credential);
-            CimSession session = CimSession.Create(computer, options);
-
-            return session;
+            return CimSession.Create(computer, options);
         }
 
         public static IEnumerator<CimSubscriptionResult> CimSessionSubscribe(CimSession session, string path,
