@@ -406,7 +406,7 @@ namespace Seer.AccessControl.Lib
 
         private LenelPerson LenelPersonFromManagementObject(ManagementObject mo)
         {
-            int id = mo.SafeGetValue<int>("ID", int.MinValue);
+            int id = mo.SafeGetValue<int>("ID", LenelPerson.UNKNOWNID);
             string firstName = mo.SafeGetValue<string>("FIRSTNAME", string.Empty);
             string middleName = mo.SafeGetValue<string>("MIDNAME", string.Empty);
             string lastName = mo.SafeGetValue<string>("LASTNAME", string.Empty);
